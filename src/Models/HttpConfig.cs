@@ -7,5 +7,9 @@ namespace SyneZo.ConnServices.Models
         /// Not read by the hub service shown; presumably milliseconds, 20000 by default.
         /// </summary>
         public int ResponseTimeout { get; set; } = 20000;
+        /// <summary>
+        /// 连接池容量，即同时存活的 HTTP 链路上限；&lt;=0 时按 1 处理
+        /// </summary>
+        public int MaxPoolSize { get; set; }
     }
 }

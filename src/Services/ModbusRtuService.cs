@@ -12,7 +12,7 @@ namespace SyneZo.ConnServices.Services
     /// <summary>
     /// ModbusRTU通信服务，使用SerialPortStream实现
     /// </summary>
-    public class ModbusRtuService : IModbusRtuService
+    public class ModbusRtuService : IModbusRtuService, IModbusRtu
     {
         /// <summary>
         /// Null until OpenConnect succeeds, and set back to null by CloseConnect; every port access

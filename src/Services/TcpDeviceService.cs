@@ -19,15 +19,15 @@ namespace SyneZo.ConnServices.Services
     {
         private TcpClient _tcpClient;
         /// <summary>
-        /// _log is never assigned here, so a subclass must set it. ClientClosed and the
-        /// parse-failure branch call it without a null check.
+        /// _log is never assigned here, so a subclass must set it; every call is null-safe, so an
+        /// unset log only means nothing is logged.
         /// </summary>
         protected ILog _log;
 
         /// <summary>
         /// 设备的信息 
         /// </summary>
-        public abstract DeviceInfoModel DeviceInfo { get; }
+        public abstract SyneZo.Remote.Models.DeviceInfoModel DeviceInfo { get; }
         public TcpClient ConnClient=>_tcpClient;
         public bool IsConnected => _tcpClient?.Online ?? false;
 
@@ -42,7 +42,7 @@ namespace SyneZo.ConnServices.Services
         }
         private async Task ClientClosed(ITcpClient client, ClosingEventArgs e)
         {
-            _log.Warn("连接已断开:" + e.Message);
+            _log?.Warn("连接已断开:" + e.Message);
         }
 
         /// <summary>
@@ -146,7 +146,7 @@ namespace SyneZo.ConnServices.Services
             var res = e.Memory.Span.ParseTcpMessage();
             if (!res.IsSuccess)
             {
-                _log.Error("接收消息解析失败: " + res.ResponseErrorInfo, res.ResponseErrorDetail);
+                _log?.Error("接收消息解析失败: " + res.ResponseErrorInfo, res.ResponseErrorDetail);
                 return;
             }
             _log?.Info("收到远程消息");

@@ -6,7 +6,6 @@ using TouchSocket.Core;
 using TouchSocket.Sockets;
 using SyneZo.ConnServices.Interfaces;
 using SyneZo.ConnServices.Models;
-using SyneZo.Core.Enums;
 using SyneZo.Core.Models;
 using SyneZo.Remote.Enums;
 using SyneZo.Remote.Expand;

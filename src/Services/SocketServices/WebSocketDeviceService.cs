@@ -84,7 +84,7 @@ namespace SyneZo.ConnServices.Services.SocketServices
             catch (Exception ex)
             {
                 _log?.Error($"连接服务器失败: {ex.Message}");
-                return new BaseResponse($"连接服务器失败: {ex.Message}");
+                return new BaseResponse(ex, $"连接服务器失败: {ex.Message}");
             }
         }
         // 关闭连接
@@ -123,7 +123,7 @@ namespace SyneZo.ConnServices.Services.SocketServices
             catch (Exception ex)
             {
                 _log?.Error($"关闭连接异常: {ex.Message}");
-                return new BaseResponse($"关闭连接异常: {ex.Message}");
+                return new BaseResponse(ex, $"关闭连接异常: {ex.Message}");
             }
         }
         #endregion
@@ -147,9 +147,26 @@ namespace SyneZo.ConnServices.Services.SocketServices
         /// <param name="commandId">指令唯一ID</param>
         /// <param name="commandType">指令类型</param>
         /// <param name="data">指令数据</param>
-        private void OnCommandReceived(string commandId, string commandType, string data)
+        private async Task OnCommandReceived(string commandId, string commandType, string data)
         {
             _log?.Info($"[收到指令] ID: {commandId}, 类型: {commandType}, 数据: {data}");
+            BaseResponse result;
+            switch (commandType)
+            {
+                case "UnlockTestData":
+                    result = await ProcessUnlockRequest(JsonConvert.DeserializeObject<List<string>>(data));
+                    break;
+                case "QueryTestData":
+                    result = await ProcessQueryTestDataRequest(data);
+                    break;
+                case "QueryTestDataList":
+                    result = await ProcessQueryTestDataListRequest(data);
+                    break;
+                default:
+                    return;
+            }
+            // 处理结果回传服务器
+            await _connection.InvokeAsync("CommandResult", commandId, result);
         }
         // 重连成功回调
         private async Task OnConnectReconnected(string? connectionId)
