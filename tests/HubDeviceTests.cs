@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
+using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using SyneZo.ConnServices.Models;
 using SyneZo.ConnServices.Services.SocketServices;
@@ -61,6 +62,30 @@ namespace SyneZo.ConnServices.Tests
             Assert.True((await device.CloseConnect()).IsSuccess);
             Assert.False(device.IsConnected);
             Assert.Equal(HttpStatusCode.NotFound, (await Command("HUB-1", "QueryTestData", "SN1")).StatusCode);
+        }
+
+        [Fact]
+        public async Task HeartbeatsResumeAfterAutomaticReconnect()
+        {
+            const string url = "http://127.0.0.1:5182";
+            var args = new[] { "--urls", url, "--DevicePort", "7892", "--ManagerPort", "7893", "--Logging:LogLevel:Default", "Warning" };
+            var first = StubServer.Program.Create(args);
+            await first.StartAsync();
+            var device = new RecordingHubDevice();
+            Assert.True((await device.OpenConnect(new HttpConfig { HttpUrl = url })).IsSuccess);
+            Assert.True((await device.DeviceLogin(new DeviceInfoModel("HUB-2"))).IsSuccess);
+
+            // 服务端停 6 秒：首个心跳落在重连期间，第 12 秒左右的重连连上新服务端
+            await first.StopAsync();
+            await Task.Delay(6000);
+            var second = StubServer.Program.Create(args);
+            await second.StartAsync();
+            var heartbeats = second.Services.GetRequiredService<StubServer.DeviceRegistry>().Heartbeats;
+            for (int i = 0; i < 200 && heartbeats.IsEmpty; i++)
+                await Task.Delay(100);
+            Assert.False(heartbeats.IsEmpty);
+            await device.CloseConnect();
+            await second.StopAsync();
         }
 
         [Fact]

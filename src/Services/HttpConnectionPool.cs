@@ -197,8 +197,8 @@ namespace SyneZo.ConnServices.Services
 
             Interlocked.Decrement(ref _aliveCount);
             _log?.SocketWarn($"HTTP连接池丢弃连接，存活：{AliveCount}/{_maxSize}");
-            // Closing is not awaited, so Discard stays synchronous for Return and Dispose; close
-            // errors are swallowed.
+            // Closing and disposing are not awaited, so Discard stays synchronous for Return and
+            // Dispose; close errors are swallowed.
             _ = CloseQuietlyAsync(client);
         }
 
@@ -211,6 +211,12 @@ namespace SyneZo.ConnServices.Services
             catch
             {
                 // 关闭不影响主流程
+            }
+            finally
+            {
+                // Disposing also stops the client's reconnection and check-clear plugins, so a
+                // discarded or failed link cannot reopen outside the pool.
+                client.Dispose();
             }
         }
 

@@ -63,8 +63,9 @@ namespace SyneZo.ConnServices.Services
         {
             try
             {
-                // A new client replaces any earlier one without closing it. Calling OpenConnect
-                // twice leaves the old client and its reconnection plugin running.
+                // Any earlier client is disposed first, so calling OpenConnect again leaves no old
+                // socket or reconnection plugin running.
+                _httpClient?.Dispose();
                 _httpClient = new HttpClient();
                 _responseTimeout = config.ResponseTimeout;
 
@@ -137,7 +138,7 @@ namespace SyneZo.ConnServices.Services
                 }
                 var req = new HttpRequest()
                     .InitHeaders()
-                    .SetUrl($"/equality.mes.otweb/v1.0/workplace/initworkplaceentrylist?workplaceName={workPlaceentryName}")
+                    .SetUrl($"/equality.mes.otweb/v1.0/workplace/initworkplaceentrylist?workplaceName={Uri.EscapeDataString(workPlaceentryName)}")
                     .SetHost(_httpClient.RemoteIPHost.Host)
                     .AsGet();
 

@@ -128,7 +128,7 @@ namespace SyneZo.ConnServices.Services
             {
                 var request = new TouchSocket.Http.HttpRequest();
                 request.InitHeaders()
-                    .SetUrl($"/equality.mes.otweb/v1.0/workplace/initworkplaceentrylist?workplaceName={workPlaceentryName}")
+                    .SetUrl($"/equality.mes.otweb/v1.0/workplace/initworkplaceentrylist?workplaceName={Uri.EscapeDataString(workPlaceentryName)}")
                     .SetHost(client.RemoteIPHost.Host)
                     .AsGet();
                 return request;

@@ -21,6 +21,10 @@ namespace StubServer
     {
         public ConcurrentDictionary<string, string> Connections { get; } = new ConcurrentDictionary<string, string>();
         public ConcurrentDictionary<string, TaskCompletionSource<string>> Pending { get; } = new ConcurrentDictionary<string, TaskCompletionSource<string>>();
+        /// <summary>
+        /// 各连接最近一次心跳的时间
+        /// </summary>
+        public ConcurrentDictionary<string, DateTime> Heartbeats { get; } = new ConcurrentDictionary<string, DateTime>();
     }
 
     public class DeviceHub : Hub
@@ -45,6 +49,7 @@ namespace StubServer
 
         public void Heartbeat()
         {
+            _registry.Heartbeats[Context.ConnectionId] = DateTime.Now;
             _logger.LogInformation("设备 {DeviceKey} 心跳 {Time:HH:mm:ss}", Context.Items["deviceKey"], DateTime.Now);
         }
 

@@ -72,12 +72,13 @@ namespace TouchSocket.Sockets
         }
     }
 
-    public class TcpClient : ITcpClient
+    public class TcpClient : ITcpClient, IDisposable
     {
         private readonly SemaphoreSlim _sendLock = new SemaphoreSlim(1, 1);
         private TouchSocketConfig _config = new TouchSocketConfig();
         private FixedHeaderPackageAdapter _adapter;
         private int _online;
+        private int _disposed;
 
         protected NetworkStream Stream { get; private set; }
 
@@ -105,6 +106,8 @@ namespace TouchSocket.Sockets
 
         public async Task ConnectAsync(int millisecondsTimeout = 5000)
         {
+            if (Volatile.Read(ref _disposed) == 1)
+                throw new ObjectDisposedException(nameof(TcpClient));
             if (Online)
                 return;
             var socket = new Socket(SocketType.Stream, ProtocolType.Tcp);
@@ -158,6 +161,15 @@ namespace TouchSocket.Sockets
         {
             CloseRequested = true;
             await OnClosedAsync(msg);
+        }
+
+        /// <summary>
+        /// 释放：断开连接，此后不再连接，重连插件随之停止
+        /// </summary>
+        public void Dispose()
+        {
+            Volatile.Write(ref _disposed, 1);
+            _ = CloseAsync("已释放");
         }
 
         private async Task ReceiveAsync(NetworkStream stream)

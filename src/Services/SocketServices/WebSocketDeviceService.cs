@@ -59,6 +59,13 @@ namespace SyneZo.ConnServices.Services.SocketServices
                     throw new ArgumentNullException(nameof(config), $"连接配置不能为空");
                 }
                 _httpConfig = config;
+                // A connection left closed or reconnecting is released first, so its handlers,
+                // reconnect attempts and heartbeat do not outlive it.
+                if (_connection != null)
+                {
+                    _heartbeatCts?.Cancel();
+                    await _connection.DisposeAsync();
+                }
                 string universalUrl = config.HttpUrl.TrimEnd('/') + "/hub/client";
                 _connection = new HubConnectionBuilder().WithUrl(universalUrl).WithAutomaticReconnect().Build(); // 自动重连                
 
@@ -92,9 +99,9 @@ namespace SyneZo.ConnServices.Services.SocketServices
         {
             try
             {
-                // Closing while reconnecting or disconnected returns early, so the heartbeat is
-                // not cancelled and the connection is not disposed on that path.
-                if (_connection == null || _connection.State != HubConnectionState.Connected)
+                // Only a missing or disconnected connection returns early (the next OpenConnect
+                // releases a disconnected one); one that is reconnecting is stopped and disposed.
+                if (_connection == null || _connection.State == HubConnectionState.Disconnected)
                 {
                     _log?.Info("未连接服务器");
                     return new BaseResponse("未连接服务器");
@@ -171,8 +178,13 @@ namespace SyneZo.ConnServices.Services.SocketServices
         // 重连成功回调
         private async Task OnConnectReconnected(string? connectionId)
         {
-            // Resumes heartbeats after an automatic reconnect without another login call.
+            // Resumes heartbeats after an automatic reconnect without another login call. The loop
+            // ends once it sees the state Reconnecting, so a new one starts on a fresh token; a
+            // loop still waiting ends with the cancelled one.
             _isSendingHeartbeat = true;
+            _heartbeatCts?.Cancel();
+            _heartbeatCts = new CancellationTokenSource();
+            Heartbeat();
             _log?.Info("重连成功: " + connectionId);
         }
 
@@ -196,14 +208,18 @@ namespace SyneZo.ConnServices.Services.SocketServices
         // 心跳
         public async void Heartbeat(int heartbeatInterval = 5000)
         {
+            // The loop keeps the connection and token it started with, so CloseConnect clearing
+            // the field cannot make it throw, and a restart after reconnect cancels this one.
+            var connection = _connection;
+            var cts = _heartbeatCts;
 
             // Each pass waits a full interval before sending, so with 5000 the first heartbeat
             // goes out about 5 s after start.
-            while (_connection.State == HubConnectionState.Connected && !_heartbeatCts.IsCancellationRequested)
+            while (connection.State == HubConnectionState.Connected && !cts.IsCancellationRequested)
             {
                 try
                 {
-                    await Task.Delay(heartbeatInterval, _heartbeatCts.Token);
+                    await Task.Delay(heartbeatInterval, cts.Token);
                 }
                 catch (OperationCanceledException)
                 {
@@ -214,7 +230,7 @@ namespace SyneZo.ConnServices.Services.SocketServices
                 {
                     try
                     {
-                        await _connection.InvokeAsync("Heartbeat");
+                        await connection.InvokeAsync("Heartbeat");
                     }
                     catch (Exception ex)
                     {
