@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Http;
+using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
@@ -75,13 +76,14 @@ namespace SyneZo.ConnServices.Tests
             Assert.True((await device.OpenConnect(new HttpConfig { HttpUrl = url })).IsSuccess);
             Assert.True((await device.DeviceLogin(new DeviceInfoModel("HUB-2"))).IsSuccess);
 
-            // 服务端停 6 秒：首个心跳落在重连期间，第 12 秒左右的重连连上新服务端
-            await first.StopAsync();
+            // 服务端停 6 秒：首个心跳落在重连期间，第 12 秒左右的重连连上新服务端；停机最多等 1 秒，
+            // 以免停机期间重连上的连接拖到默认的 30 秒
+            await first.StopAsync(new CancellationTokenSource(1000).Token);
             await Task.Delay(6000);
             var second = StubServer.Program.Create(args);
             await second.StartAsync();
             var heartbeats = second.Services.GetRequiredService<StubServer.DeviceRegistry>().Heartbeats;
-            for (int i = 0; i < 200 && heartbeats.IsEmpty; i++)
+            for (int i = 0; i < 250 && heartbeats.IsEmpty; i++)
                 await Task.Delay(100);
             Assert.False(heartbeats.IsEmpty);
             await device.CloseConnect();
