@@ -153,7 +153,7 @@ namespace SyneZo.ConnServices.Services
                         this._log?.SocketInfo("查询工站工单响应：" + responseStr);
                         // An empty or non-JSON body makes response null or throws. Either case
                         // ends in the catch as a "查询异常" result, not as "查询工单失败".
-                        var response = Newtonsoft.Json.JsonConvert.DeserializeObject<MesApiResponse<List<T>>>(responseStr.ToString());
+                        var response = Newtonsoft.Json.JsonConvert.DeserializeObject<MesApiResponse<List<T>>>(responseStr);
                         if (response.Success)
                         {
                             return new BaseResponse<List<T>>(response.Data, "查询成功");
@@ -204,7 +204,7 @@ namespace SyneZo.ConnServices.Services
                         // 处理响应
                         var responseStr = await responseResult.Response.GetBodyAsync();
                         this._log?.SocketInfo("校验条码响应：" + responseStr);
-                        var response = Newtonsoft.Json.JsonConvert.DeserializeObject<MesApiResponse>(responseStr.ToString());
+                        var response = Newtonsoft.Json.JsonConvert.DeserializeObject<MesApiResponse>(responseStr);
                         if (response.Success)
                         {
                             return new BaseResponse("校验成功" );
@@ -255,7 +255,7 @@ namespace SyneZo.ConnServices.Services
                         // 处理响应
                         var responseStr = await responseResult.Response.GetBodyAsync();
                         this._log?.SocketInfo("条码报工响应：" + responseStr);
-                        var response = Newtonsoft.Json.JsonConvert.DeserializeObject<MesApiResponse>(responseStr.ToString());
+                        var response = Newtonsoft.Json.JsonConvert.DeserializeObject<MesApiResponse>(responseStr);
                         if (response.Success)
                         {
                             return new BaseResponse("条码报工成功");
@@ -305,7 +305,7 @@ namespace SyneZo.ConnServices.Services
                         // 处理响应
                         var responseStr = await responseResult.Response.GetBodyAsync();
                         this._log?.SocketInfo("测试数据上传响应：" + responseStr);
-                        var response = Newtonsoft.Json.JsonConvert.DeserializeObject<MesApiResponse>(responseStr.ToString());
+                        var response = Newtonsoft.Json.JsonConvert.DeserializeObject<MesApiResponse>(responseStr);
                         if (response.Success)
                         {
                             return new BaseResponse("测试数据上传成功");

@@ -256,7 +256,7 @@ namespace SyneZo.ConnServices.Services
                     using (var cts = new CancellationTokenSource(_responseTimeout))
                     using (var responseResult = await client.RequestAsync(httpRequest, cts.Token).ConfigureAwait(false))
                     {
-                        var body = (await responseResult.Response.GetBodyAsync().ConfigureAwait(false)).ToString();
+                        var body = await responseResult.Response.GetBodyAsync().ConfigureAwait(false);
                         // 到这里说明响应已读完，链路健康可放回池中复用
                         healthy = true;
                         _log?.SocketInfo($"{actionName}响应：{body}");

@@ -157,7 +157,6 @@ namespace SyneZo.ConnServices.Services
                 if (responseData[0] != request.DeviceAdd || responseData[1] != FUNCTION_READ_COILS)
                     throw new InvalidOperationException($"响应数据错误: 设备地址={responseData[0]}, 功能码={responseData[1]}");
 
-                byte byteCount = responseData[2];
                 bool[] coilStates = new bool[request.DataLen];
 
                 // 解析线圈状态
@@ -251,7 +250,6 @@ namespace SyneZo.ConnServices.Services
                 if (responseData[0] != request.DeviceAdd || responseData[1] != FUNCTION_READ_HOLDING_REGISTERS)
                     throw new InvalidOperationException($"响应数据错误: 设备地址={responseData[0]}, 功能码={responseData[1]}");
 
-                byte byteCount = responseData[2];
                 // The parser is handed the register count, not the number of values; it divides by
                 // the registers per value itself.
                 T[] registers = ParseRegisterData<T>(responseData, 3, registerCount);
@@ -288,7 +286,6 @@ namespace SyneZo.ConnServices.Services
                 if (responseData[0] != request.DeviceAdd || responseData[1] != FUNCTION_READ_INPUT_REGISTERS)
                     throw new InvalidOperationException($"响应数据错误: 设备地址={responseData[0]}, 功能码={responseData[1]}");
 
-                byte byteCount = responseData[2];
                 T[] registers = ParseRegisterData<T>(responseData, 3, registerCount);
 
                 return ModbusResponse<T>.ReadSuccess(registers);
