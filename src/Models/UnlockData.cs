@@ -1,4 +1,4 @@
-using System; using TouchSocket.Core; using System.Collections.Generic; using System.Linq; using System.Text; using System.Threading.Tasks;
+using System.Collections.Generic;
 
 namespace SyneZo.ConnServices.Models
 {

@@ -1,5 +1,3 @@
-using System; using TouchSocket.Core; using System.Collections.Generic; using System.Linq; using System.Text; using System.Threading.Tasks;
-
 namespace SyneZo.ConnServices.Models
 {
     public class UnlockFilePackage
