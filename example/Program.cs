@@ -299,9 +299,9 @@ namespace SyneZo.ConnServices.Example
             return Task.CompletedTask;
         }
 
-        public override Task ProcessErrorMessageResponse(ErrResponse queryResponse)
+        public override Task ProcessErrorMessageResponse(ErrResponse errorResponse)
         {
-            Console.WriteLine($"错误回复: {queryResponse.ErrorMessage}");
+            Console.WriteLine($"错误回复: {errorResponse.ErrorMessage}");
             return Task.CompletedTask;
         }
     }

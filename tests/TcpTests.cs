@@ -72,7 +72,7 @@ namespace SyneZo.ConnServices.Tests
             public override Task ProcessUnlockResponse(UnlockTestDataResponse unlockResponse) => Set(Unlock, unlockResponse);
             public override Task ProcessQueryTestDataResponse(QueryTestDataResponse queryResponse) => Set(Query, queryResponse);
             public override Task ProcessQueryTestDataListResponse(QueryTestDataListResponse queryResponse) => Set(List, queryResponse);
-            public override Task ProcessErrorMessageResponse(ErrResponse queryResponse) => Set(Error, queryResponse);
+            public override Task ProcessErrorMessageResponse(ErrResponse errorResponse) => Set(Error, errorResponse);
 
             private static Task Set<T>(TaskCompletionSource<T> source, T value)
             {

@@ -46,10 +46,10 @@ namespace SyneZo.ConnServices.Interfaces
         /// <summary>
         /// 发送查询一条请求
         /// </summary>
-        /// <param name="serialNumber">json查询</param>
+        /// <param name="queryInfoJson">json查询</param>
         /// <param name="deviceName">设备型号</param>
         /// <returns></returns>
-        Task<BaseResponse> SendQueryTestDataListRequest(string serialNumber, string deviceName);
+        Task<BaseResponse> SendQueryTestDataListRequest(string queryInfoJson, string deviceName);
         #region 设备返回时 接口
 
         /// <summary>
@@ -83,9 +83,9 @@ namespace SyneZo.ConnServices.Interfaces
         /// <summary>
         /// 处理错误返回
         /// </summary>
-        /// <param name="queryResponse"></param>
+        /// <param name="errorResponse"></param>
         /// <returns></returns>
-        Task ProcessErrorMessageResponse(ErrResponse queryResponse);
+        Task ProcessErrorMessageResponse(ErrResponse errorResponse);
 
 
         #endregion

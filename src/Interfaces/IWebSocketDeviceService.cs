@@ -14,8 +14,8 @@ namespace SyneZo.ConnServices.Interfaces
         /// <summary>
         /// 设备登录
         /// </summary>
-        /// <param name="_deviceInfo">设备信息</param>
-        public Task<BaseResponse> DeviceLogin(DeviceInfoModel _deviceInfo);
+        /// <param name="deviceInfo">设备信息</param>
+        public Task<BaseResponse> DeviceLogin(DeviceInfoModel deviceInfo);
         /// <summary>
         /// 处理解锁请求
         /// </summary>

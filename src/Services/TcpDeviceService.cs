@@ -65,12 +65,12 @@ namespace SyneZo.ConnServices.Services
 
                         })
                     };
-                   var hear= await SendRequest(model);
+                   var result= await SendRequest(model);
                     // A failed send is logged but does not stop the loop. Only a lost connection
                     // stops the heartbeat.
-                    if (!hear.IsSuccess)
+                    if (!result.IsSuccess)
                     {
-                        _log?.Error("心跳发送失败: " + hear.ResponseErrorInfo, hear.ResponseErrorDetail);
+                        _log?.Error("心跳发送失败: " + result.ResponseErrorInfo, result.ResponseErrorDetail);
                     }
                 }
                 catch (Exception ex)

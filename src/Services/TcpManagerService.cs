@@ -38,7 +38,7 @@ namespace SyneZo.ConnServices.Services
         public abstract Task ProcessQueryTestDataResponse(QueryTestDataResponse queryResponse);
         public abstract Task ProcessQueryDeviceInfoResponse(List<DeviceStatusModel> queryResponse);
         public abstract Task ProcessQueryTestDataListResponse(QueryTestDataListResponse queryResponse);
-        public abstract Task ProcessErrorMessageResponse(ErrResponse queryResponse);
+        public abstract Task ProcessErrorMessageResponse(ErrResponse errorResponse);
 
         #endregion
 

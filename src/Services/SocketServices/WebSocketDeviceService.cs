@@ -242,14 +242,14 @@ namespace SyneZo.ConnServices.Services.SocketServices
 
         #region 业务方法
         // 登录
-        public async Task<BaseResponse> DeviceLogin(DeviceInfoModel _deviceInfo)
+        public async Task<BaseResponse> DeviceLogin(DeviceInfoModel deviceInfo)
         {
             try
             {
-                if (_deviceInfo == null)
+                if (deviceInfo == null)
                     throw new Exception($"设备信息为空");
                 // Only DeviceKey is sent; DeviceLocation stays local.
-                var loginResponse = await _connection.InvokeAsync<BaseResponse<bool>>("Login", _deviceInfo.DeviceKey);
+                var loginResponse = await _connection.InvokeAsync<BaseResponse<bool>>("Login", deviceInfo.DeviceKey);
                 if (loginResponse.IsSuccess)
                 {
                     // Heartbeats start only after the server accepts the login.
