@@ -62,6 +62,8 @@ namespace SyneZo.ConnServices.Tests
 
             Assert.True((await device.CloseConnect()).IsSuccess);
             Assert.False(device.IsConnected);
+            // The hub drops the device when it sees the close, which can come just after StopAsync.
+            await Task.Delay(1000);
             Assert.Equal(HttpStatusCode.NotFound, (await Command("HUB-1", "QueryTestData", "SN1")).StatusCode);
         }
 
